@@ -211,7 +211,9 @@ namespace EltaTix
                 // node.exe are stopped. A node from any other path is left alone, and if it holds
                 // the port the wait below fails with a message.
                 StopTrackedProcess(false);
-                StopPrivateNodeProcesses();
+                // Other nodes from this bundle may serve other ports, so they are stopped only
+                // while this port is still held.
+                if (IsPortOpen(250)) StopPrivateNodeProcesses();
                 DeleteState();
                 // Waits up to 3 s for the port to refuse connections, so the new engine does not
                 // fail to bind to a port that is still being released.
@@ -524,6 +526,7 @@ namespace EltaTix
         private string pendingAction;
         private DateTime actionDeadline;
         private bool errorShown;
+        private Process controlProcess;
 
         public PrivaviaForm(string appRoot)
         {
@@ -630,6 +633,7 @@ namespace EltaTix
                 // the window closes.
                 if (logoImage != null) logoImage.Dispose();
                 if (appIcon != null) appIcon.Dispose();
+                if (controlProcess != null) controlProcess.Dispose();
             };
         }
 
@@ -658,8 +662,8 @@ namespace EltaTix
 
         /// <summary>
         /// Control actions run as a separate hidden copy of this launcher, so Start's blocking
-        /// waits of up to about 23 s never freeze the UI thread. The outcome is seen only through
-        /// the timer's health polling.
+        /// waits of up to about 23 s never freeze the UI thread. The outcome is seen through the
+        /// timer's health polling and the copy's exit.
         /// </summary>
         private void RunControlAction(string action)
         {
@@ -672,7 +676,8 @@ namespace EltaTix
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
-                Process.Start(psi);
+                if (controlProcess != null) controlProcess.Dispose();
+                controlProcess = Process.Start(psi);
             }
             catch (Exception ex)
             {
@@ -736,12 +741,15 @@ namespace EltaTix
             if (pendingAction == "stopping")
             {
                 if (!healthy) { pendingAction = null; SetStatus("stopped"); return; }
-                if (DateTime.UtcNow > actionDeadline) { pendingAction = null; SetStatus("error"); return; }
+                if (DateTime.UtcNow > actionDeadline) { pendingAction = null; SetStatus("running"); return; }
                 SetStatus("stopping");
                 return;
             }
-            // Any healthy reply settles a pending start. The browser opens at most once, because
-            // the flag is cleared before opening.
+            // A restart's old engine answers healthy until the controller stops it, so a pending
+            // start waits for its controller copy to exit.
+            if (healthy && pendingAction == "starting" && !controlProcess.HasExited) { SetStatus("starting"); return; }
+            // Then any healthy reply settles a pending start. The browser opens at most once,
+            // because the flag is cleared before opening.
             if (healthy)
             {
                 pendingAction = null;

@@ -9,8 +9,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
-// --start and --stop end every node running from the output's node/node.exe, whatever its port,
-// so tests that start engines from one output folder must not run side by side.
+// --stop ends every node running from the output's node/node.exe, whatever its port, so tests
+// that start engines from one output folder must not run side by side.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EltaTix.Tests
