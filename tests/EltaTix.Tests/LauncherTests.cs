@@ -183,7 +183,8 @@ namespace EltaTix.Tests
             try
             {
                 var deadline = DateTime.UtcNow.AddSeconds(25);
-                while (Get(4782, "api/health") == null && DateTime.UtcNow < deadline) Thread.Sleep(500);
+                // The window's hidden --start copy is waited for too, so it does not outlive the test.
+                while ((Get(4782, "api/health") == null || StartCopyRunning()) && DateTime.UtcNow < deadline) Thread.Sleep(500);
                 Assert.NotNull(Get(4782, "api/health"));
                 Assert.False(window.HasExited);
             }
@@ -227,6 +228,16 @@ namespace EltaTix.Tests
         private int StatePid(int port)
         {
             return int.Parse(File.ReadAllText(Path.Combine(stateDir, "privavia-engine-" + port + ".state")).Split('|')[0]);
+        }
+
+        private static bool StartCopyRunning()
+        {
+            foreach (var dir in Directory.GetDirectories("/proc"))
+            {
+                try { if (File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("EltaTix.exe\0--start")) return true; }
+                catch (Exception) { }
+            }
+            return false;
         }
 
         private static string Get(int port, string path)
